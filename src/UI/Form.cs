@@ -546,16 +546,16 @@ namespace VALSANO.UI
 
         public void WatchWindowsAccentColor()
         {
-            var user = WindowsIdentity.GetCurrent();
-
-            string queryWatchAccent = string.Format(System.Globalization.CultureInfo.InvariantCulture, "SELECT * FROM RegistryValueChangeEvent WHERE Hive = 'HKEY_USERS' AND KeyPath = '{0}\\\\{1}' AND ValueName = '{2}'",
-              user.User.Value, ColorsRegistryKeyPath.Replace(@"\", @"\\"), ColorsRegistryKeyAccentColor);
-
-            string queryWatchColorPrevalence = string.Format(System.Globalization.CultureInfo.InvariantCulture, "SELECT * FROM RegistryValueChangeEvent WHERE Hive = 'HKEY_USERS' AND KeyPath = '{0}\\\\{1}' AND ValueName = '{2}'",
-              user.User.Value, ColorsRegistryKeyPath.Replace(@"\", @"\\"), ColorsRegistryKeyColorPrevalence);
-
             try
             {
+                var user = WindowsIdentity.GetCurrent();
+
+                string queryWatchAccent = string.Format(System.Globalization.CultureInfo.InvariantCulture, "SELECT * FROM RegistryValueChangeEvent WHERE Hive = 'HKEY_USERS' AND KeyPath = '{0}\\\\{1}' AND ValueName = '{2}'",
+                  user.User.Value, ColorsRegistryKeyPath.Replace(@"\", @"\\"), ColorsRegistryKeyAccentColor);
+
+                string queryWatchColorPrevalence = string.Format(System.Globalization.CultureInfo.InvariantCulture, "SELECT * FROM RegistryValueChangeEvent WHERE Hive = 'HKEY_USERS' AND KeyPath = '{0}\\\\{1}' AND ValueName = '{2}'",
+                  user.User.Value, ColorsRegistryKeyPath.Replace(@"\", @"\\"), ColorsRegistryKeyColorPrevalence);
+
                 var watcher1 = new ManagementEventWatcher(queryWatchAccent);
 
                 watcher1.EventArrived += new EventArrivedEventHandler((object sender, EventArrivedEventArgs args) => {
@@ -726,13 +726,13 @@ namespace VALSANO.UI
 
         public void WatchWindowsTheme()
         {
-            var user = WindowsIdentity.GetCurrent();
-
-            string queryWatch = string.Format(System.Globalization.CultureInfo.InvariantCulture, "SELECT * FROM RegistryValueChangeEvent WHERE Hive = 'HKEY_USERS' AND KeyPath = '{0}\\\\{1}' AND ValueName = '{2}'",
-              user.User.Value, ThemeRegistryKeyPath.Replace(@"\", @"\\"), ThemeRegistryKeyTheme);
-
             try
             {
+                var user = WindowsIdentity.GetCurrent();
+
+                string queryWatch = string.Format(System.Globalization.CultureInfo.InvariantCulture, "SELECT * FROM RegistryValueChangeEvent WHERE Hive = 'HKEY_USERS' AND KeyPath = '{0}\\\\{1}' AND ValueName = '{2}'",
+                  user.User.Value, ThemeRegistryKeyPath.Replace(@"\", @"\\"), ThemeRegistryKeyTheme);
+
                 var watcher = new ManagementEventWatcher(queryWatch);
 
                 watcher.EventArrived += new EventArrivedEventHandler((object sender, EventArrivedEventArgs args) =>

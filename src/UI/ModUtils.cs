@@ -1,0 +1,7 @@
+namespace VALSANO.UI {
+	/// <summary>
+	/// Helpers shared by the window classes.
+	/// </summary>
+	public static class ModUtils {
+	}
+}

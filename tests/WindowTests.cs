@@ -54,23 +54,16 @@ namespace Tests {
 				Assert.True(w.Form.isVisible());
 			}
 			var stored = Settings.Default["JSON"];
+			Settings.Default["JSON"] = FileSystem.Encrypt("{\"hasStatusItem\":true}", false);
 			try {
-				w2();
-			} finally {
-				Settings.Default["JSON"] = stored;
-			}
-			void w2() {
-				FileSystemSettings("{\"hasStatusItem\":true}");
 				using (var w = Window.Start("-login")) {
 					w.Boot();
 					Assert.True(w.Form.hasStatusItem());
 					Assert.False(w.Form.isVisible());
 				}
+			} finally {
+				Settings.Default["JSON"] = stored;
 			}
-		}
-
-		static void FileSystemSettings(string json) {
-			Settings.Default["JSON"] = FileSystem.Encrypt(json, false);
 		}
 
 		[Fact]
@@ -242,7 +235,8 @@ namespace Tests {
 				Assert.Null(w.Sent("onFileOver", 200));
 				Assert.False(drag.OnDragEnter(w.Form.browser, null, new DragData("/tmp/update.ZIP"), 0));
 				Assert.Equal(new object[] { "zip" }, w.Args("onFileOver"));
-				Window.UI(() => w.Form.OnDragCancel());
+				bool shortcut = false;
+				Window.UI(() => { w.Form.Activate(); w.Form.browser.getKeyboardHandler().OnPreKeyEvent(w.Form.browser, null, KeyType.RawKeyDown, (int)Keys.Escape, 0, 0, false, ref shortcut); });
 				Assert.Equal(new object[] { "zip" }, w.Args("onFileOut"));
 			}
 		}

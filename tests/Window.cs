@@ -78,7 +78,7 @@ namespace Tests {
 		public void Clear() { lock (Frame.Scripts) Frame.Scripts.Clear(); }
 
 		public void Dispose() {
-			UI(() => { Form.Hide(); Form.Dispose(); });
+			UI(() => { Form.statusItem?.Dispose(); Form.Hide(); Form.Dispose(); });
 		}
 	}
 }

@@ -148,31 +148,19 @@ namespace Tests {
 
 		static string Json2(params string[] paths) { return new JavaScriptSerializer().Serialize(paths); }
 
-		// Answers the next modal dialog with the button, after typing the file name if one is given
-		static void Answer(string button, string file = null) {
-			Task.Run(() => {
-				Form dialog = null;
-				SpinWait.SpinUntil(() => (dialog = Window.UI(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible))) != null, 10000);
-				Window.UI(() => {
-					if (file != null) dialog.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
-					dialog.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
-				});
-			});
-		}
-
 		[Fact]
 		public void Dialogs() {
 			var js = w.Bridge;
-			Answer("Open", P("sub/b.txt"));
+			Window.Answer("Open", P("sub/b.txt"));
 			Assert.Equal(new[] { P("sub/b.txt") }, Json(js.chooseFiles("txt,log", "Pick", true)));
-			Answer("Cancel");
+			Window.Answer("Cancel");
 			Assert.Equal("[]", js.chooseFiles());
-			Answer("Save", P("saved.txt"));
+			Window.Answer("Save", P("saved.txt"));
 			Assert.Equal(P("saved.txt"), js.saveFileAs("contents", "txt", "saved.txt"));
 			Assert.Equal("contents", File.ReadAllText(P("saved.txt")));
-			Answer("Cancel");
+			Window.Answer("Cancel");
 			Assert.Equal("", js.saveFileAs("contents"));
-			Answer("Cancel");
+			Window.Answer("Cancel");
 			Assert.Equal("[]", js.chooseFolders());
 		}
 	}

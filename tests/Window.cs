@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using CefSharp;
 using com.garnofen.updater;
@@ -72,6 +73,18 @@ namespace Tests {
 			var script = Sent(call, timeout);
 			Assert.True(script != null, call + " was not sent");
 			return new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<object[]>("[" + script.Substring(call.Length + 1, script.Length - call.Length - 3) + "]");
+		}
+
+		// Answers the next modal dialog with the button, after typing the file name if one is given
+		public static void Answer(string button, string file = null) {
+			Task.Run(() => {
+				System.Windows.Forms.Form dialog = null;
+				SpinWait.SpinUntil(() => (dialog = UI(() => Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Modal && f.Visible))) != null, 10000);
+				UI(() => {
+					if (file != null) dialog.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+					dialog.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
+				});
+			});
 		}
 
 		/// <summary>Forgets what was sent so far.</summary>

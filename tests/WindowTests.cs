@@ -115,6 +115,8 @@ namespace Tests {
 				Assert.True(SpinWait(() => w.Bridge.isWindowVisible()));
 				Window.UI(() => w.Bridge.busy(true));
 				Assert.True(w.Bridge.IsBusy);
+				Window.Answer("OK");
+				Window.UI(() => w.Bridge.alert("Saved"));
 				Window.UI(() => { w.Form.setStatusItemVisible(true); ((Button)w.Find("closeButton")).PerformClick(); });
 				Assert.False(w.Form.Visible);
 			}
@@ -180,7 +182,7 @@ namespace Tests {
 				Assert.NotNull(w.Form.statusItem.Icon);
 				Window.UI(() => { w.Bridge.notify("Update", "Ready to install", ""); w.Form.setHidden(true); });
 				Assert.Equal("Ready to install", w.Form.statusItem.BalloonTipText);
-				Window.UI(() => w.Form.OnNotificationClick(null, null));
+				Window.UI(() => Window.Raise(w.Form.statusItem, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
 				Assert.True(w.Form.isVisible());
 			}
 		}

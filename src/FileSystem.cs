@@ -128,7 +128,7 @@ namespace VALSANO {
 		}
 
 		/// <summary>
-		/// Hands a message to the elevated helper; true when it answers OK.
+		/// Hands a message to the elevated helper and returns its answer; the helper itself has nobody to hand it to.
 		/// </summary>
 		private static Message Elevate(Message msg) {
 			if (IsHelper) {

@@ -268,9 +268,7 @@ namespace VALSANO {
 		/// The app's own twist of a string: a fingerprint made for this app matches only here.
 		/// </summary>
 		public static string ModString(string str) {
-			using (var sha = SHA256.Create()) {
-				return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(Guid + str))).Replace("-", "").ToLowerInvariant();
-			}
+			return FingerPrint.Hash(Encoding.UTF8.GetBytes(Guid + str));
 		}
 		#endregion
 

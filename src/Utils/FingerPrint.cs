@@ -19,7 +19,10 @@ namespace VALSANO.Utils {
 			return Hash(File.ReadAllBytes(FileSystem.ExpandPath(path)));
 		}
 
-		private static string Hash(byte[] data) {
+		/// <summary>
+		/// SHA-256 of the data, in lower-case hex.
+		/// </summary>
+		internal static string Hash(byte[] data) {
 			using (var sha = SHA256.Create()) {
 				return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
 			}

@@ -95,7 +95,7 @@ namespace com.garnofen.updater {
 			this.fileToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
 			this.preferencesToolStripMenuItem});
 			this.fileToolStripMenuItem.Name = "fileToolStripMenuItem";
-			this.fileToolStripMenuItem.Text = "&File";
+			this.fileToolStripMenuItem.Text = "File";
 			//
 			// preferencesToolStripMenuItem
 			//
@@ -109,7 +109,7 @@ namespace com.garnofen.updater {
 			this.helpToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
 			this.exportDebugToolStripMenuItem});
 			this.helpToolStripMenuItem.Name = "helpToolStripMenuItem";
-			this.helpToolStripMenuItem.Text = "&Help";
+			this.helpToolStripMenuItem.Text = "Help";
 			//
 			// exportDebugToolStripMenuItem
 			//

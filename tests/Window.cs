@@ -46,9 +46,9 @@ namespace Tests {
 		public static void UI(Action action) { ui.Invoke(action); }
 		public static T UI<T>(Func<T> func) { return (T)ui.Invoke(func); }
 
-		/// <summary>The page's boot: initialize and setLoaded, as the page calls them.</summary>
+		/// <summary>The page's boot: setLoaded and initialize, in the page's order, from the browser's own thread as it calls them.</summary>
 		public void Boot(string json = "{}") {
-			UI(() => { Bridge.initialize(json); Bridge.setLoaded(); });
+			Task.Run(() => { Bridge.setLoaded(); Bridge.initialize(json); }).Wait();
 		}
 
 		public Control Find(string name) { return Form.Controls.Find(name, true).First(); }

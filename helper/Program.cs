@@ -21,16 +21,19 @@ namespace VALSANO.Helper {
 			using (var pipe = new NamedPipeClientStream(".", FileSystem.Id + ".pipe", PipeDirection.InOut)) {
 				pipe.Connect(10000);
 				var bf = new BinaryFormatter { Binder = new Binder() };
-				bool goOn = true;
+				bool goOn = true, trusted = false;
 				while (goOn) {
 					var msg = (Message)bf.Deserialize(pipe);
 					if (FileSystem.Debug) Console.WriteLine("[Helper] " + msg.Cmd);
 					if (msg.Is(Message.Command.INIT)) {
-						goOn = msg.Data[0] == FileSystem.Guid;
+						goOn = trusted = msg.Data[0] == FileSystem.Guid;
 						msg.AppendAnswer(goOn ? Process.GetCurrentProcess().Id.ToString() : "NO");
 					} else if (msg.Is(Message.Command.QUIT)) {
 						goOn = false;
 						msg.AppendAnswer(true);
+					} else if (!trusted) {
+						goOn = false;
+						msg.AppendAnswer(false);
 					} else {
 						try {
 							FileSystem.Execute(msg);

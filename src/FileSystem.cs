@@ -410,9 +410,13 @@ namespace VALSANO {
 				if (!File.Exists(src)) {
 					return null;
 				}
+				var root = Path.GetFullPath(dst).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 				using (var archive = ZipFile.OpenRead(src)) {
 					foreach (var entry in archive.Entries) {
-						var target = Path.GetFullPath(Path.Combine(dst, ExpandPath(entry.FullName)));
+						var target = Path.GetFullPath(Path.Combine(root, entry.FullName.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar)));
+						if (!target.StartsWith(root, StringComparison.Ordinal)) {
+							throw new IOException("Entry outside the folder: " + entry.FullName);
+						}
 						PrepareFile(target);
 						if (entry.Name.Length > 0) {
 							entry.ExtractToFile(target, true);

@@ -237,6 +237,7 @@ namespace VALSANO {
 				mode = true;
 			} catch (WebException e) {
 				mode = e.Response != null;
+				e.Response?.Dispose();
 			}
 			lock (requests) {
 				if (server != trackedServer || mode == reachable) {

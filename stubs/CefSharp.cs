@@ -133,6 +133,7 @@ namespace CefSharp {
 			lock (cookies) found = cookies.FindAll(c => url.StartsWith(c.Key, StringComparison.OrdinalIgnoreCase)).ConvertAll(c => c.Value);
 			bool delete = false;
 			for (int i = 0; i < found.Count && visitor.Visit(found[i], i, found.Count, ref delete); i++) { }
+			visitor.Dispose();
 			return true;
 		}
 	}

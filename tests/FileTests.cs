@@ -103,6 +103,10 @@ namespace Tests {
 			Assert.Equal("bravo!", File.ReadAllText(P("unzipped/b.txt")));
 			Assert.Equal(P("moved"), js.unzipFile(P("moved.zip")));
 			Assert.Null(js.unzipFile(P("a.txt"), P("bad")));
+			using (var zip = new System.IO.Compression.ZipArchive(File.Create(P("slip.zip")), System.IO.Compression.ZipArchiveMode.Create))
+				using (var entry = new StreamWriter(zip.CreateEntry("../outside.txt").Open())) entry.Write("out");
+			Assert.Null(js.unzipFile(P("slip.zip"), P("slip")));
+			Assert.False(File.Exists(P("outside.txt")));
 			var cached = js.cacheFile(P("a.txt"));
 			Assert.Equal(js.pathToCacheFolder("a.txt"), cached);
 			Assert.Equal("hello", File.ReadAllText(cached));
@@ -144,6 +148,13 @@ namespace Tests {
 			Assert.Equal(new object[] { P("u") }, ((ArrayList)op["answer"]).ToArray());
 			Assert.Equal("unzip", ((Dictionary<string, object>)op["userData"])["Data"]);
 			Assert.True(File.Exists(P("u/deep/c.log")));
+			VALSANO.Thread queue = null;
+			queue = new VALSANO.Thread(() => { while (queue.GoOn) queue.Next(); });
+			queue.worker.IsBackground = true;
+			queue.Queue(new VALSANO.Message(VALSANO.Message.Command.SYNC));
+			queue.worker.Start();
+			Assert.True(Task.Run(queue.Wait).Wait(5000));
+			Assert.False(queue.HasNext());
 		}
 
 		static string Json2(params string[] paths) { return new JavaScriptSerializer().Serialize(paths); }

@@ -145,6 +145,7 @@ namespace Tests {
 
 		[Fact]
 		public void ChallengeCookiesReachLaterRequests() {
+			Assert.True(Task.Run(() => w.Form.LoadCookies()).Wait(5000));
 			w.Bridge.download(url + "guarded", 15, "");
 			Assert.Equal(403, Received()["status"]);
 			Assert.True(SpinWait.SpinUntil(() => Window.UI(() => w.Form.challenge?.Address) == url + "guarded", 5000));

@@ -40,6 +40,9 @@ namespace Tests {
 				System.Threading.Thread.Sleep(500);
 				Assert.Contains("started", (string)Result(js.terminateBackgroundTask("task-1"))["text"]);
 				Assert.Equal("", js.terminateBackgroundTask("task-1"));
+				js.runCommand("/bin/echo", "[\"finished\"]", false, 0, "", "task-2");
+				System.Threading.Thread.Sleep(500);
+				Assert.Contains("finished", (string)Result(js.terminateBackgroundTask("task-2"))["text"]);
 			}
 		}
 
@@ -78,12 +81,18 @@ namespace Tests {
 		[Fact]
 		public void HelperCarriesOutMessagesOverThePipe() {
 			var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
-			foreach (var guid in new[] { FileSystem.Guid, "not-the-app" }) {
+			foreach (var guid in new[] { null, FileSystem.Guid, "not-the-app" }) {
 				using (var pipe = new NamedPipeServerStream(FileSystem.Id + ".pipe", PipeDirection.InOut, 1))
 				using (var helper = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(FileSystem.ResPath, "com.garnofen.helper.exe") + "\" " + FileSystem.Id + " -debug") { UseShellExecute = false })) {
 					pipe.WaitForConnection();
 					var bf = new BinaryFormatter { Binder = new Binder() };
 					Func<Message, Message> send = msg => { bf.Serialize(pipe, msg); return (Message)bf.Deserialize(pipe); };
+					if (guid == null) {
+						Assert.False(send(new Message(Message.Command.WRITE, new[] { "unasked", path }, Message.Category.FILESYSTEM)).Check());
+						Assert.False(File.Exists(path));
+						Assert.True(helper.WaitForExit(10000));
+						continue;
+					}
 					var init = send(new Message(Message.Command.INIT, new[] { guid }));
 					if (guid == FileSystem.Guid) {
 						Assert.Equal(helper.Id.ToString(), init.GetAnswer(0));

@@ -238,7 +238,10 @@ namespace Tests {
 				Assert.False(drag.OnDragEnter(w.Form.browser, null, new DragData("/tmp/update.ZIP"), 0));
 				Assert.Equal(new object[] { "zip" }, w.Args("onFileOver"));
 				bool shortcut = false;
-				Window.UI(() => { w.Form.Activate(); w.Form.browser.getKeyboardHandler().OnPreKeyEvent(w.Form.browser, null, KeyType.RawKeyDown, (int)Keys.Escape, 0, 0, false, ref shortcut); });
+				var keys = w.Form.browser.getKeyboardHandler();
+				Window.UI(() => { w.Form.Activate(); keys.OnPreKeyEvent(w.Form.browser, null, KeyType.RawKeyDown, (int)Keys.A, 0, 0, false, ref shortcut); });
+				Assert.Null(w.Sent("onFileOut", 300));
+				Window.UI(() => keys.OnPreKeyEvent(w.Form.browser, null, KeyType.RawKeyDown, (int)Keys.Escape, 0, 0, false, ref shortcut));
 				Assert.Equal(new object[] { "zip" }, w.Args("onFileOut"));
 			}
 		}

@@ -68,7 +68,7 @@ namespace VALSANO.Helper {
 				if(result.AsyncWaitHandle.WaitOne(TIMEOUT) && sema.WaitOne(10*TIMEOUT)) {
 					//retrieve helper process pid
 					string[] data = { FileSystem.Guid };
-					string pid = Send(Message.Command.INIT, data);
+					string pid = Send(new Message(Message.Command.INIT, data, Message.Category.STANDARD), true).GetAnswer(0);
 					if(FileSystem.Debug)
 						Console.WriteLine("[Helper] Connected (" + pid + ")");
 					try {

@@ -560,7 +560,7 @@ namespace VALSANO.UI
 
                 watcher1.EventArrived += new EventArrivedEventHandler((object sender, EventArrivedEventArgs args) => {
 
-                    CheckWindowsAccentColor();
+                    Invoke(new Action(() => CheckWindowsAccentColor()));
 
                 });
 
@@ -568,7 +568,7 @@ namespace VALSANO.UI
 
                 watcher2.EventArrived += new EventArrivedEventHandler((object sender, EventArrivedEventArgs args) => {
 
-                    CheckWindowsAccentColor();
+                    Invoke(new Action(() => CheckWindowsAccentColor()));
 
                 });
 

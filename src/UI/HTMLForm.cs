@@ -118,7 +118,7 @@ public class HTMLForm : Form, VALSANO.Utils.IMaster, FileSystem.IDelegate, Threa
             handled = (Boolean)Invoke((Func<Boolean>)(() => { return OnKeyDown(keys); }));
         }else if (this.ContainsFocus){
 			var item = ((Menu)this.MainMenuStrip).PerformActionForKeys(keys);
-        	if (dragDropActive && (keys & Keys.Escape) != 0) {
+        	if (dragDropActive && (keys & Keys.KeyCode) == Keys.Escape) {
         		this.OnDragCancel();
         	}
 			return item;

@@ -359,9 +359,9 @@ namespace VALSANO.UI {
         public string terminateBackgroundTask(string id) {
             var ret = "";
             if (bgProcess != null) {
-                var txt = bgOutput.ToString();
-                bgProcess.Kill();
+                if (!bgProcess.HasExited) bgProcess.Kill();
                 bgProcess.WaitForExit();
+                var txt = bgOutput.ToString();
                 ret = "{\"code\":" + bgProcess.ExitCode + ", \"text\":" + toJSON(txt) + "}";
                 bgProcess = null;
             }
@@ -605,7 +605,7 @@ namespace VALSANO.UI {
 
             if (icons.Count > 0) {
                 var splitted = Lib.IconUtil.Split(icons.GetIcon(0));
-                var offset = -1;
+                var offset = 0;
                 var smallest = 0;
                 for(var i = 0; i < splitted.Length; ++i) {
                     if (splitted[i].Width > smallest && splitted[i].Width < 100) {
@@ -632,6 +632,7 @@ namespace VALSANO.UI {
                         }
                     }
                 }
+                ret = true;
             }
             return ret;
         }

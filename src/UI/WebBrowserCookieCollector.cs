@@ -33,6 +33,7 @@ namespace VALSANO.UI {
             return res;
         }
         public void Dispose() {
+            _source.TrySetResult(_cookies);
         }
         private readonly TaskCompletionSource<List<CefSharp.Cookie>> _source = new TaskCompletionSource<List<CefSharp.Cookie>>();
         private readonly List<CefSharp.Cookie> _cookies = new List<CefSharp.Cookie>();

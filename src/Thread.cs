@@ -59,7 +59,7 @@ namespace VALSANO {
 			Process(new SyncMessage());
 		}
 		public void Wait() {
-			while (queue.Count > 0) {
+			while (HasNext()) {
 				System.Threading.Thread.Sleep(10);
 			}
 		}

@@ -17,9 +17,9 @@ namespace VALSANO.Helper {
 
 		public Server(string appId, string path) {
 			//find path
-			string[] tmp0 = FileSystem.Id.Split('.');
-			tmp0[2] = "helper.exe";
-			this.path = Path.Combine(path, String.Join(".", tmp0));
+			string[] nameParts = FileSystem.Id.Split('.');
+			nameParts[2] = "helper.exe";
+			this.path = Path.Combine(path, String.Join(".", nameParts));
 		}
 		~Server() {
 			//make sure we quit application

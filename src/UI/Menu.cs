@@ -12,8 +12,8 @@ namespace VALSANO.UI {
         /// <returns>True if a menu item was activated, false otherwise.</returns>
         public bool PerformActionForKeys(Keys key) {
             if (key == Keys.Escape || key == Keys.Cancel) {
-                foreach (ToolStripMenuItem item1 in this.Items) {
-                    item1.HideDropDown();
+                foreach (ToolStripMenuItem item in this.Items) {
+                    item.HideDropDown();
                 }
             }
             else if (key != (Keys.ControlKey | Keys.Control)) {

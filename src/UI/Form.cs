@@ -170,7 +170,7 @@ namespace VALSANO.UI
                 float screenDpiX = g.DpiX / 96;
                 float screenDpiY = g.DpiY / 96;
 
-                Padding Padding = new Padding(
+                Padding padding = new Padding(
                     0,
                     (int)(3 * screenDpiY),
                     (int)(5 * screenDpiX),
@@ -181,7 +181,7 @@ namespace VALSANO.UI
 
                 for(int i = 0; i < menu.Items.Count; i++)
                 {
-                    FinalizeDropDownMenu(menu.Items[i], Padding);
+                    FinalizeDropDownMenu(menu.Items[i], padding);
                 }
             }
         }
@@ -459,9 +459,9 @@ namespace VALSANO.UI
         public String fromBase64(String str)
         {
 
-            var by = Convert.FromBase64String(str);
+            var bytes = Convert.FromBase64String(str);
 
-            return System.Text.Encoding.UTF8.GetString(by);
+            return System.Text.Encoding.UTF8.GetString(bytes);
         }
 
         public virtual void handleURLEvent(String name, String data)
@@ -556,24 +556,24 @@ namespace VALSANO.UI
                 string queryWatchColorPrevalence = string.Format(System.Globalization.CultureInfo.InvariantCulture, "SELECT * FROM RegistryValueChangeEvent WHERE Hive = 'HKEY_USERS' AND KeyPath = '{0}\\\\{1}' AND ValueName = '{2}'",
                   user.User.Value, ColorsRegistryKeyPath.Replace(@"\", @"\\"), ColorsRegistryKeyColorPrevalence);
 
-                var watcher1 = new ManagementEventWatcher(queryWatchAccent);
+                var accentWatcher = new ManagementEventWatcher(queryWatchAccent);
 
-                watcher1.EventArrived += new EventArrivedEventHandler((object sender, EventArrivedEventArgs args) => {
-
-                    Invoke(new Action(() => CheckWindowsAccentColor()));
-
-                });
-
-                var watcher2 = new ManagementEventWatcher(queryWatchColorPrevalence);
-
-                watcher2.EventArrived += new EventArrivedEventHandler((object sender, EventArrivedEventArgs args) => {
+                accentWatcher.EventArrived += new EventArrivedEventHandler((object sender, EventArrivedEventArgs args) => {
 
                     Invoke(new Action(() => CheckWindowsAccentColor()));
 
                 });
 
-                watcher1.Start();
-                watcher2.Start();
+                var prevalenceWatcher = new ManagementEventWatcher(queryWatchColorPrevalence);
+
+                prevalenceWatcher.EventArrived += new EventArrivedEventHandler((object sender, EventArrivedEventArgs args) => {
+
+                    Invoke(new Action(() => CheckWindowsAccentColor()));
+
+                });
+
+                accentWatcher.Start();
+                prevalenceWatcher.Start();
             }
             catch (Exception)
             {
@@ -592,7 +592,7 @@ namespace VALSANO.UI
                 using (var key = Registry.CurrentUser.OpenSubKey(ColorsRegistryKeyPath))
                 {
 
-                    int ColorPrevalence = (int)key?.GetValue(ColorsRegistryKeyColorPrevalence);
+                    int colorPrevalence = (int)key?.GetValue(ColorsRegistryKeyColorPrevalence);
 
                     int accent = (int)key?.GetValue(ColorsRegistryKeyAccentColor);
 
@@ -603,7 +603,7 @@ namespace VALSANO.UI
                         (((uint)accent) & 0xFF000000))
                     );
 
-                    if (ColorPrevalence != 0)
+                    if (colorPrevalence != 0)
                     {
 
                         AccentBackColor = accentColor;
@@ -656,9 +656,9 @@ namespace VALSANO.UI
             }
 
 
-            float accumulator = 204.85f - (BackColor.B * 0.2f + BackColor.R * 0.4f);
+            float threshold = 204.85f - (BackColor.B * 0.2f + BackColor.R * 0.4f);
 
-            if (BackColor.G < accumulator)
+            if (BackColor.G < threshold)
             {
                 AccentTextColor = Color.White;
                 AccentButtonOverColor = Color.FromArgb(26, 255, 255, 255);

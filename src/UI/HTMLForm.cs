@@ -62,8 +62,8 @@ public class HTMLForm : Form, VALSANO.Utils.IMaster, FileSystem.IDelegate, Threa
 	public virtual void OnContextMenuAction(System.Object sender, EventArgs e) {}
 	
     protected void OnMouseDownTitleBar(System.Object sender, MouseEventArgs e) {
-		if ((e.Button == MouseButtons.Left)) {
-			if ((e.Clicks == 1)) {
+		if (e.Button == MouseButtons.Left) {
+			if (e.Clicks == 1) {
 				
 				Native.ReleaseCapture();
 				Native.SendMessage(base.Handle, 161, 0x2, 0);
@@ -117,11 +117,11 @@ public class HTMLForm : Form, VALSANO.Utils.IMaster, FileSystem.IDelegate, Threa
         if (InvokeRequired) {
             handled = (Boolean)Invoke((Func<Boolean>)(() => { return OnKeyDown(keys); }));
         }else if (this.ContainsFocus){
-			var item = ((Menu)this.MainMenuStrip).PerformActionForKeys(keys);
+			var performed = ((Menu)this.MainMenuStrip).PerformActionForKeys(keys);
         	if (dragDropActive && (keys & Keys.KeyCode) == Keys.Escape) {
         		this.OnDragCancel();
         	}
-			return item;
+			return performed;
 		}
        return handled;
     }
@@ -226,8 +226,8 @@ public class HTMLForm : Form, VALSANO.Utils.IMaster, FileSystem.IDelegate, Threa
 	}
 	
 	public void InitBrowser() {
-        var view_address = FileSystem.ResPath + "\\data\\data";
-        var html = FileSystem.Read(view_address);
+        var viewAddress = FileSystem.ResPath + "\\data\\data";
+        var html = FileSystem.Read(viewAddress);
         html = FileSystem.Decrypt(html, true);
         html = html.Replace("const BRIDGE_VERSION = 0;", "const BRIDGE_VERSION = 1;");
         
@@ -236,7 +236,7 @@ public class HTMLForm : Form, VALSANO.Utils.IMaster, FileSystem.IDelegate, Threa
 			this.Remove(browser);
 			browser = null;
 		}
-	 	browser = new VALSANO.UI.WebBrowser(view_address, html, this);
+	 	browser = new VALSANO.UI.WebBrowser(viewAddress, html, this);
 	 	browser.getDragHandler().OnDragBegin += new WebBrowserDragHandler.OnDragEnterHandler(OnDragBegin);
 	 	browser.getKeyboardHandler().OnKeyDown += new WebBrowserKeyboardHandler.OnKeyDownHandler(OnKeyDown);
 	 	browser.LoadingStateChanged +=
@@ -302,14 +302,14 @@ public class HTMLForm : Form, VALSANO.Utils.IMaster, FileSystem.IDelegate, Threa
     
     public override void focus() {
     	base.focus();
-    	if ((this.browser != null)) {
+    	if (this.browser != null) {
 		this.browser.Focus();
 	}
     }
 	
 	public override void updateSettings()	{
 		try {
-			if ((com.garnofen.updater.Properties.Settings.Default.GetPreviousVersion("JSON") != null)) {
+			if (com.garnofen.updater.Properties.Settings.Default.GetPreviousVersion("JSON") != null) {
 				com.garnofen.updater.Properties.Settings.Default.Upgrade();
 			}
 			com.garnofen.updater.Properties.Settings.Default["Version"] = base.AppVersion;
@@ -345,12 +345,11 @@ public class HTMLForm : Form, VALSANO.Utils.IMaster, FileSystem.IDelegate, Threa
 	}
 	
 	public void log(string str, string type = null) {
-    	var hasType = type != null;
     	var external = "external";
-    	if (!hasType) {
+    	if (type == null) {
 			bridge.log(str, external);
 		}
-		if (((type == null)) || (type != external)) {
+		if (type == null || type != external) {
 	    	storeLogString(str);
     	}
     }
@@ -368,8 +367,7 @@ public class HTMLForm : Form, VALSANO.Utils.IMaster, FileSystem.IDelegate, Threa
 	}
 	
     public void storeLogString(string str) {
-        Log = (Log + (str + "\n"));
-		return;
+        Log = Log + str + "\n";
     }
     
     public void call(string cmd, string[] args) {
@@ -391,7 +389,7 @@ public class HTMLForm : Form, VALSANO.Utils.IMaster, FileSystem.IDelegate, Threa
 	}
 
     protected virtual void OnClosing(System.Object sender, FormClosingEventArgs e) {
-		if ((this.eventsHook != null)) {
+		if (this.eventsHook != null) {
 			this.eventsHook.Dispose();
 		}
         bridge.OnClosing(sender, e);
@@ -411,14 +409,14 @@ public class HTMLForm : Form, VALSANO.Utils.IMaster, FileSystem.IDelegate, Threa
 	public void CloseMenu()
 	{
     	var menus = this.MainMenuStrip.Items.Count;
-		for (int i = 0; (i < menus); i++) {
+		for (int i = 0; i < menus; i++) {
 			((ToolStripDropDownItem)(this.MainMenuStrip.Items[i])).HideDropDown();
 		}
     }
 	
 	protected void ToggleMenu()
 	  {
-        if ((this.MainMenuStrip.Visible == false)) {
+        if (this.MainMenuStrip.Visible == false) {
 			this.MainMenuStrip.Show();
 		}
 		else {

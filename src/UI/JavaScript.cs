@@ -68,13 +68,11 @@ namespace VALSANO.UI {
 
         #region From native to JS
         public object call(string name, object arg) {
-            var data = new object[] { arg };
-            return call(name, data);
+            return call(name, new object[] { arg });
         }
 
         public object call(string name, object arg1, object arg2) {
-            var data = new object[] { arg1, arg2 };
-            return call(name, data);
+            return call(name, new object[] { arg1, arg2 });
         }
 
         public object call(string name, object[] args = null) {
@@ -243,8 +241,7 @@ namespace VALSANO.UI {
 
         public bool uploadAnalytics(string body) {
            var url = "https://www.google-analytics.com/mp/collect?" + creator.getAnalyticsIdentifiers();
-            bool ret = upload(url, body);
-            return ret;
+            return upload(url, body);
         }
 
         public void stopServerTracking() {
@@ -391,7 +388,7 @@ namespace VALSANO.UI {
         }
         #endregion
 
-        #region Terminal
+        #region File system
 
         public void OnRunCommand(Message msg) {
             var data = (Dictionary<string, object>)fromJSON(msg.GetAnswer(0));
@@ -403,8 +400,7 @@ namespace VALSANO.UI {
         }
 
         private string formatPaths(List<string> files) {
-            var arr = files.ToArray();
-            return formatPaths(arr);
+            return formatPaths(files.ToArray());
         }
         private string formatPaths(string[] files) {
             var str = string.Join("|", files);
@@ -500,7 +496,7 @@ namespace VALSANO.UI {
             return "[" + ret + "]";
         }
 
-        public string getApplicationsDrive() {;
+        public string getApplicationsDrive() {
             var drive = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles);
             drive = drive.Substring(0, drive.IndexOf(":"));
             return "{ \"path\":\"" + drive + "\" }";
@@ -606,11 +602,11 @@ namespace VALSANO.UI {
             if (icons.Count > 0) {
                 var splitted = Lib.IconUtil.Split(icons.GetIcon(0));
                 var offset = 0;
-                var smallest = 0;
+                var largest = 0;
                 for(var i = 0; i < splitted.Length; ++i) {
-                    if (splitted[i].Width > smallest && splitted[i].Width < 100) {
+                    if (splitted[i].Width > largest && splitted[i].Width < 100) {
                         offset = i;
-                        smallest = splitted[i].Width;
+                        largest = splitted[i].Width;
                     }
                 }
                 FileSystem.PrepareFile(dst);

@@ -14,7 +14,7 @@ namespace VALSANO.UI {
         public bool Visit(CefSharp.Cookie cookie, int count, int total, ref bool deleteCookie)
         {
             _cookies.Add(cookie);
-            if ((count == total - 1)) {
+            if (count == total - 1) {
                 _source.SetResult(_cookies);
             }
             return true;

@@ -45,11 +45,11 @@ namespace VALSANO.UI {
             bool handled = false;
             if (OnKeyDown != null) {
                 Keys keys = (Keys)windowsKeyCode;
-                if (((int)modifiers & (int)CefEventFlags.ControlDown) != 0)
+                if ((modifiers & CefEventFlags.ControlDown) != 0)
                     keys |= Keys.Control;
-                if (((int)modifiers & (int)CefEventFlags.AltDown) != 0)
+                if ((modifiers & CefEventFlags.AltDown) != 0)
                     keys |= Keys.Alt;
-                if (((int)modifiers & (int)CefEventFlags.ShiftDown) != 0)
+                if ((modifiers & CefEventFlags.ShiftDown) != 0)
                     keys |= Keys.Shift;
 
                 if (type == KeyType.RawKeyDown) {

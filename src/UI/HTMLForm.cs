@@ -349,7 +349,7 @@ public class HTMLForm : Form, VALSANO.Utils.IMaster, FileSystem.IDelegate, Threa
     	if (type == null) {
 			bridge.log(str, external);
 		}
-		if (type == null || type != external) {
+		if (type != external) {
 	    	storeLogString(str);
     	}
     }
